@@ -82,7 +82,7 @@ namespace USBPolygraph2.UI
             // Ending without a started question gives an empty result whose peak of 0 reads as
             // truthful.
             var r = cur ?? new FaceQuestionResult();
-            r.Verdict = r.PeakScore >= Tuning.LieAt ? SessionResult.Deception
+            r.Verdict = r.PeakScore >= Tuning.LieAt ? SessionResult.Deceptive
                       : r.PeakScore <= Tuning.TruthBelow ? SessionResult.Truthful : SessionResult.Inconclusive;
             cur = null;
             return r;

@@ -527,7 +527,7 @@ namespace USBPolygraph2.UI
                 // Clamping to 3..97 keeps the gauge from resting fully empty or fully lit.
                 stressTarget = Math.Max(3, Math.Min(97, t));
             }
-            float dtMs = Math.Max(20, Math.Min(2000, poly.sampleIntervalMs));
+            float dtMs = (float)Math.Max(20, Math.Min(2000, poly.sampleIntervalMs));
             // tFrame is the number of sample intervals in 500 ms. Raising a per-500-ms factor to
             // 1/tFrame spreads it over that many calls, so the easing speed holds at any sample
             // spacing when calls come once per sample interval.

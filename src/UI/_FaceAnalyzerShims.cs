@@ -241,8 +241,8 @@ namespace USBPolygraph2.UI
             q.AvgBrow = n > 0 ? sumBrow / n : 0;
             // A peak at or above LieAt is deception and is tested first; at or below TruthBelow is
             // truth; anything between is inconclusive.
-            q.Verdict = q.PeakScore >= tun.LieAt ? SessionResult.Deception
-                     : q.PeakScore <= tun.TruthBelow ? SessionResult.Truth
+            q.Verdict = q.PeakScore >= tun.LieAt ? SessionResult.Deceptive
+                     : q.PeakScore <= tun.TruthBelow ? SessionResult.Truthful
                      : SessionResult.Inconclusive;
             return q;
         }
