@@ -196,6 +196,9 @@ namespace USBPolygraph2.UI
                 int lines = SetDIBitsToDevice(hdc, 0, 0, (uint)w, (uint)h, 0, 0, 0, (uint)h, pixels, ref bmi, 0);
                 return lines > 0;
             }
+            // A missing gdi32 entry point (as under Mono) is a failed direct copy as well.
+            catch (EntryPointNotFoundException) { return false; }
+            catch (DllNotFoundException) { return false; }
             finally { g.ReleaseHdc(hdc); }
         }
 
