@@ -727,6 +727,7 @@ namespace USBPolygraph2
             // Clearing while paused resets activeClock and leaves it stopped; unpausing then
             // starts it, so the first sample's tActive is near 0.
             ClearPolygraphData();
+            USBPolygraph2.UI.FaceSessionLog.Reset();
             bPause = false;
         }
         public void TestComplete()
