@@ -41,10 +41,12 @@ public class FaceTests
     }
 
     [Fact]
-    public void UnusableModelOrCamera_FallsBackToSimulated()
+    public void ModelWithoutCamera_FallsBackToSimulated()
     {
+        // A one-node ONNX model (Identity on a 1x3x192x192 float input): it loads, and no camera opens here.
         string model = Path.GetTempFileName();
-        File.WriteAllText(model, "not a model");
+        File.WriteAllBytes(model, Convert.FromBase64String(
+            "CAc6UwoQCgF4EgF5IghJZGVudGl0eRIBZ1odCgF4EhgKFggBEhIKAggBCgIIAwoDCMABCgMIwAFiHQoBeRIYChYIARISCgIIAQoCCAMKAwjAAQoDCMABQgIQDQ=="));
         swSettings.Set("FaceModelFile", model);
         try
         {
