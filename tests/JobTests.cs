@@ -61,6 +61,7 @@ public class ExamTests
     public void Exam_BaselinesThenAnswer_EndsWithResult()
     {
         Form1.myPolygraph = new swPolyGraph();
+        Form1.myPolygraph.Init(IntPtr.Zero);   // the program's polygraph stays connected for the window tests
         var exam = new swExamData(null, null, 0, 0, null, null);
         exam.AddQType(swExamDatum.QType.Q_CONTROL, "Have you ever lied?", true, true);
         exam.AddQType(swExamDatum.QType.Q_EXAM, "Did you take the money?", false, false);
