@@ -26,7 +26,6 @@ public class FaceTests
         StartupMenuForm menu = Ui.Wait<StartupMenuForm>();
         Ui.Do(() => menu.Controls.OfType<Button>().First(b => b.Text == "Open Interrogation").PerformClick());
         PolygraphForm poly = Ui.Wait<PolygraphForm>();
-        for (int i = 0; i < 100 && !Ui.Do(() => Form1.myPolygraph.isUSBConnected()); i++) Ui.Pump(100);
         Ui.Do(() => ((Button)poly.Controls.Find("butFacial", true)[0]).PerformClick());
         FaceVisionForm face = Ui.Wait<FaceVisionForm>();
         WaitStatus(face, "Simulated");
