@@ -147,7 +147,7 @@ public class PortalTests : IDisposable
         }
     }
 
-    public void Dispose() { try { portal.Kill(); } catch { } swSettings.Set("ReportSite", ""); }
+    public void Dispose() { try { portal.Kill(); } catch { } }
 
     [Fact]
     public void SignIn_Approved_ThenCreditRefusedAsUnpaid()
