@@ -55,6 +55,6 @@ public class FaceTests
             WaitStatus(face, "Simulated");
             Ui.Do(() => FaceVisionForm.CloseWindow());
         }
-        finally { swSettings.Set("FaceModelFile", "face_landmark.onnx"); }
+        finally { swSettings.Set("FaceModelFile", "face_landmark.onnx"); File.Delete(model); }
     }
 }
