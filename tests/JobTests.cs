@@ -127,6 +127,23 @@ public class SessionTests
         string text = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path));
         Assert.StartsWith("%PDF", text);
         Assert.Contains("/Type /Page", text);
+        ReportPdf.Create(path, new SessionData { Subject = "No readings" }, ReportProfile.Current, new ReportOptions { Sample = true });
+        Assert.StartsWith("%PDF", File.ReadAllText(path));
+    }
+
+    [Fact]
+    public void ReportWindow_ChangedQuestionResult_IsOfferedForSaveOnClose()
+    {
+        SessionData s = Sample();
+        s.FilePath = Path.GetTempFileName();
+        SessionFile.Write(s.FilePath, s);
+        ReportForm rf = Ui.Do(() => { var f = new ReportForm(s); f.Show(); return f; });
+        Ui.Do(() => rf.Controls.OfType<System.Windows.Forms.ComboBox>().First(c => c.Items.Count == 4).SelectedIndex = 0);
+        Ui.Do(() => rf.BeginInvoke(new Action(rf.Close)));
+        var ask = Ui.Wait<System.Windows.Forms.Form>(f => f.GetType().Name.Contains("MessageBox"), 5000);
+        Ui.Do(() => ask.Controls.OfType<System.Windows.Forms.Button>().First(b => b.Text.Contains("Yes")).PerformClick());
+        Ui.Pump(500);
+        Assert.Equal(SessionResult.Truthful, SessionFile.Read(s.FilePath).Questions[0].ExaminerResult);
     }
 }
 

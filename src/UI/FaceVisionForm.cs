@@ -469,6 +469,7 @@ namespace USBPolygraph2.UI
             simulated = new SimulatedFaceAnalyzer();
             simulated.Start();
             analyzer = simulated;
+            if (frame != null) { frame.Dispose(); frame = null; }   // no camera frame behind the demo
             starting = false;     // nothing to wait for; draw the demo immediately
         }
 
@@ -543,6 +544,7 @@ namespace USBPolygraph2.UI
                 analyzer = simulated;
                 try { onnx.Dispose(); } catch { }
                 onnx = null;
+                if (frame != null) { frame.Dispose(); frame = null; }
                 starting = false;
             }
 

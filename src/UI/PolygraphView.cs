@@ -1735,8 +1735,8 @@ namespace USBPolygraph2.UI
         private void DrawStressKeys(SKCanvas c, float right, float top, float k)
         {
             // The two keys are read straight from the polygraph's boost target, so they light as
-            // soon as the target moves.
-            float target = (float)poly.MovieBoostTarget;
+            // soon as the target moves; with no polygraph both stay dark.
+            float target = poly != null ? (float)poly.MovieBoostTarget : 0f;
             float w = 22 * k;
             float h = 18 * k;
             float gap = 4 * k;

@@ -334,9 +334,9 @@ namespace USBPolygraph2.UI
         {
             // The fields are joined with a \x01 separator to keep neighbouring values apart. The
             // overall conclusion enters as its numeric value, or a dash when unset, and every
-            // question's notes follow.
+            // question's notes and result override follow.
             string sig = s.Subject + "\x01" + s.Case + "\x01" + s.FinalNotes + "\x01" + (s.ExaminerOverall.HasValue ? ((int)s.ExaminerOverall.Value).ToString() : "-");
-            foreach (SessionQuestion q in s.Questions) sig += "\x01" + q.Notes;
+            foreach (SessionQuestion q in s.Questions) sig += "\x01" + q.Notes + "\x01" + (q.ExaminerResult.HasValue ? ((int)q.ExaminerResult.Value).ToString() : "-");
             return sig;
         }
 

@@ -770,8 +770,8 @@ namespace USBPolygraph2.UI
             SKRect trace = new SKRect(M, band.Bottom + 26, W - M, band.Bottom + 26 + 210);
             // The whole-session chart spans every sample with no focused question, and -1 also
             // suppresses the Q and A markers. drawChart reads s.Samples[from] and s.Samples[to],
-            // so the session must hold at least one sample.
-            drawChart(trace, 0, s.Samples.Count - 1, true, -1);
+            // so a session without samples leaves the chart out.
+            if (s.Samples.Count > 0) drawChart(trace, 0, s.Samples.Count - 1, true, -1);
             y = trace.Bottom + 26;
 
             // An open interrogation has no question table; the page lists the examiner marks
