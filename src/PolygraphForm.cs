@@ -680,6 +680,8 @@ namespace USBPolygraph2
             // Rebuild the fonts only when the scale has really changed.
             if (Math.Abs(k - lastFontScale) > 0.02f)
             {
+                // After the first rebuild the buttons hold fonts made here, released once replaced.
+                System.Drawing.Font oldPrompt = lastFontScale > 0 ? butLeft.Font : null, oldSide = lastFontScale > 0 ? butBodyLanguage.Font : null;
                 lastFontScale = k;
                 System.Drawing.Font promptFont = new System.Drawing.Font("Consolas", Math.Max(9f, 13f * k), FontStyle.Bold, GraphicsUnit.Point);
                 System.Drawing.Font sideFont = new System.Drawing.Font("Consolas", Math.Max(8f, 10.5f * k), FontStyle.Bold, GraphicsUnit.Point);
@@ -693,6 +695,7 @@ namespace USBPolygraph2
                 butSaveSession.Font = sideFont;
                 butReport.Font = sideFont;
                 butExit.Font = sideFont;
+                if (oldPrompt != null) { oldPrompt.Dispose(); oldSide.Dispose(); }
             }
 
             // Prompt buttons: side by side, or one wide Back button on its own.

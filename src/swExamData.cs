@@ -828,9 +828,9 @@ namespace USBPolygraph2
                                         {
                                             TimeSpan ts = (flowWaitTime - c);
                                             // Countdown text is two-digit seconds, a dot and the
-                                            // first digit of the milliseconds. Example: 7.345
-                                            // seconds left shows "07.3".
-                                            string seconds = ts.Seconds.ToString("00") + "." + ts.Milliseconds.ToString().Substring(0, 1);
+                                            // tenths digit of the milliseconds. Example: 7.345
+                                            // seconds left shows "07.3", 7.045 shows "07.0".
+                                            string seconds = ts.Seconds.ToString("00") + "." + ts.Milliseconds.ToString("000").Substring(0, 1);
                                             SetPromptText(sCQ + ".." + seconds);
                                         }
                                         break;
@@ -848,7 +848,7 @@ namespace USBPolygraph2
                                         else
                                         {
                                             TimeSpan ts = (flowWaitTime - c2);
-                                            string seconds = ts.Seconds.ToString("00") + "." + ts.Milliseconds.ToString().Substring(0, 1);
+                                            string seconds = ts.Seconds.ToString("00") + "." + ts.Milliseconds.ToString("000").Substring(0, 1);
                                             SetPromptText(sEQ + ".." + seconds);
                                         }
                                         break;

@@ -546,13 +546,15 @@ namespace USBPolygraph2
             applyMovieBoost(ref pulse, ref skin, ref breath);
 
             // A report is a duplicate when it matches the previous one on the unconverted pulse
-            // count and on skin and breath as they stand after applyMovieBoost.
+            // count and on skin and breath as the device sent them, before applyMovieBoost.
             int pulseRaw = byteAt(pdata, 2 + offset) + (byteAt(pdata, 3 + offset) << 8);
+            int skinRaw = byteAt(pdata, 4 + offset) + (byteAt(pdata, 5 + offset) << 8);
+            int breathRaw = byteAt(pdata, 6 + offset) + (byteAt(pdata, 7 + offset) << 8);
             // Counted before the pause check, so the statistics include paused reports.
             stats.Reports++; stats.WindowReports++;
-            if (pulseRaw == prevPulseRaw && skin == prevSkinRaw && breath == prevBreathRaw)
+            if (pulseRaw == prevPulseRaw && skinRaw == prevSkinRaw && breathRaw == prevBreathRaw)
             { stats.Duplicates++; stats.WindowDuplicates++; }
-            prevPulseRaw = pulseRaw; prevSkinRaw = skin; prevBreathRaw = breath;
+            prevPulseRaw = pulseRaw; prevSkinRaw = skinRaw; prevBreathRaw = breathRaw;
 
             lastPulse = pulse; lastSkin = skin; lastBreath = breath;
             if (bPause) { bCanSendCommand = true; return; }

@@ -127,6 +127,7 @@ namespace USBPolygraph2.UI
                     ForeColor = SpyTheme.WText, Font = new Font("Consolas", 10f)
                 };
                 dlg.Controls.Add(lbl);
+                dlg.Disposed += (s, e) => lbl.Font.Dispose();
                 dlg.Paint += (s, e) =>
                 {
                     using (var pen = new Pen(SpyTheme.WCyan, 2f))

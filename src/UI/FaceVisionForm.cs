@@ -1167,6 +1167,7 @@ namespace USBPolygraph2.UI
                 }
             }
             g.Clip = prev;
+            prev.Dispose();
         }
 
         /// <summary>

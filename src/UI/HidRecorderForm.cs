@@ -231,8 +231,10 @@ namespace USBPolygraph2.UI
         private void Copy()
         {
             string text = Report(true);
-            // A clipboard failure is ignored so that the file is still written.
-            try { Clipboard.SetText(text); } catch { }
+            // A clipboard failure is ignored so that the file is still written, and the message
+            // then leaves the clipboard out.
+            bool copied = true;
+            try { Clipboard.SetText(text); } catch { copied = false; }
             string path;
             try
             {
@@ -242,7 +244,7 @@ namespace USBPolygraph2.UI
                 System.IO.File.WriteAllText(path, text);
             }
             catch { path = "(could not write file)"; }
-            MessageBox.Show(this, "Copied to clipboard and saved to:\n" + path + "\n\nPaste it to Claude.", "HID Data", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, (copied ? "Copied to clipboard and saved to:\n" : "Saved to:\n") + path + "\n\nPaste it to Claude.", "HID Data", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }
 }

@@ -143,12 +143,13 @@ namespace USBPolygraph2.UI
             List<byte[]> oldSamples = new List<byte[]>();
             int oldIdx = -1;
             bool oldOk = false;
+            OldCapture oc = null;
             try
             {
                 // Init receives the form's window handle and the device list. Reports arrive
                 // through the ReceivedReadData override rather than as return values, so the
                 // number collected may differ from n.
-                OldCapture oc = new OldCapture();
+                oc = new OldCapture();
                 oc.Init(Handle, DevList(), swUSB.USBFLAGS0.ReadAfterWrite);
                 oldOk = oc.isUSBConnected();
                 oldIdx = oc.nDeviceConnectedIndex;
@@ -170,12 +171,14 @@ namespace USBPolygraph2.UI
             catch (Exception ex)
             {
                 sb.Append("OLD driver error: ").Append(ex.Message).Append("\r\n");
+                if (oc != null) try { oc.Close(); } catch { }
             }
 
             // ---------------- NEW HidSharp ----------------
             List<byte[]> newSamples = new List<byte[]>();
             int newIdx = -1;
             bool newOpen = false;
+            HidLink link = null;
             try
             {
                 // Each tuple is vendor id, product id and the index reported back as MatchedIndex;
@@ -184,7 +187,7 @@ namespace USBPolygraph2.UI
                 List<Tuple<int,int,int>> ids = new List<Tuple<int,int,int>>();
                 ids.Add(Tuple.Create(0x1A86, 0xE6E0, 0));
                 ids.Add(Tuple.Create(0x1130, 0x0701, 1));
-                HidLink link = new HidLink();
+                link = new HidLink();
                 newOpen = link.Open(ids);
                 newIdx = link.MatchedIndex;
                 // The loop runs zero times when Open fails, and null reads are dropped, so
@@ -201,6 +204,7 @@ namespace USBPolygraph2.UI
             catch (Exception ex)
             {
                 sb.Append("NEW driver error: ").Append(ex.Message).Append("\r\n");
+                if (link != null) try { link.Close(); } catch { }
             }
 
             // ---------------- compare ----------------

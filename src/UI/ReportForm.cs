@@ -477,7 +477,8 @@ namespace USBPolygraph2.UI
                             int ch = cerr == "NO_CREDITS"
                                 ? ChoiceForm.Ask(this, UiText.T("RPT_CREATE_TITLE"), msg, new string[] { UiText.T("RPT_BUY_SHORT"), UiText.T("RPT_MAKE_SAMPLE"), UiText.T("RPT_CANCEL") })
                                 : (ChoiceForm.Ask(this, UiText.T("RPT_CREATE_TITLE"), msg, new string[] { UiText.T("RPT_MAKE_SAMPLE"), UiText.T("RPT_CANCEL") }) + 1);
-                            if (ch == 0) { ReportAccount.OpenInBrowser(ReportAccount.BuyUrl); return; }
+                            // A closed two-button prompt gives -1 + 1 = 0, which must not open the buy page.
+                            if (ch == 0 && cerr == "NO_CREDITS") { ReportAccount.OpenInBrowser(ReportAccount.BuyUrl); return; }
                             if (ch != 1) return;
                             // Falling back to a sample uses the local profile, and opening the
                             // bundled file ends the call.

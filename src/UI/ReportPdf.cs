@@ -179,7 +179,9 @@ namespace USBPolygraph2.UI
             // The fonts are static and must exist before write draws any text. The instance holds
             // all per-report state and is used for this one file only.
             loadFonts();
-            new ReportPdf(session, profile, options).write(path);
+            ReportPdf r = new ReportPdf(session, profile, options);
+            try { r.write(path); }
+            finally { if (r.logo != null) r.logo.Dispose(); if (r.signature != null) r.signature.Dispose(); }
         }
 
         // ------------------------------------------------------------- State for a build.

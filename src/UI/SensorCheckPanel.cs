@@ -121,8 +121,9 @@ namespace USBPolygraph2.UI
             using (SKPaint ring = SpyTheme.MakeStroke(SpyTheme.Border, 1))
                 c.DrawCircle(cx, cy, outer, ring);
             using (SKPaint trail = SpyTheme.MakeStroke(SpyTheme.GridMajor, 1))
+            using (SKPathEffect dash = SKPathEffect.CreateDash(new[] { 3 * k, 5 * k }, 0))
             {
-                trail.PathEffect = SKPathEffect.CreateDash(new[] { 3 * k, 5 * k }, 0);
+                trail.PathEffect = dash;
                 c.DrawCircle(cx, cy, outer * 0.72f, trail);
             }
 

@@ -398,7 +398,7 @@ namespace USBPolygraph2.UI
         // --- detection-tuning diagnostics -----------------------------------
         // A ring buffer of recent EAR values plus running counters, read lazily
         // by Diagnostics().
-        readonly float[] diagEar = new float[240];
+        readonly float[] diagEar = Enumerable.Repeat(-1f, 240).ToArray();   // -1 = not written yet, skipped like a frame with no face
         /// <summary>
         /// Marks the ring slots where a blink was detected, printed as * by Diagnostics.
         /// </summary>
@@ -552,13 +552,13 @@ namespace USBPolygraph2.UI
                     // Video-file source instead of a live camera.
                     isVideoFile = true;
                     cap = new VideoCapture(VideoFilePath);
-                    if (!cap.IsOpened()) { status = "no video"; CameraFailed = true; try { cap.Dispose(); } catch { } return; }
+                    if (!cap.IsOpened()) { status = "no video"; CameraFailed = true; try { cap.Dispose(); } catch { } try { session.Dispose(); } catch { } return; }
                 }
                 else
                 {
                     // Ask the webcam for 1280x960.
                     cap = new VideoCapture(cameraIndex);
-                    if (!cap.IsOpened()) { status = "no camera"; CameraFailed = true; try { cap.Dispose(); } catch { } return; }
+                    if (!cap.IsOpened()) { status = "no camera"; CameraFailed = true; try { cap.Dispose(); } catch { } try { session.Dispose(); } catch { } return; }
                     cap.Set(VideoCaptureProperties.FrameWidth, 1280);
                     cap.Set(VideoCaptureProperties.FrameHeight, 960);
                     // If the camera came back widescreen (or reported no height),
@@ -806,11 +806,12 @@ namespace USBPolygraph2.UI
 
                         // Map each landmark from the model's input space back through
                         // the zoom crop to normalized full-frame coordinates.
-                        float[] lm = new float[468 * 3];
-                        // Only the first 468 points are copied, even when the model returns more.
+                        // The 468 face points are copied, plus the 10 iris points when the model gives them.
+                        int pts = landmarks.Length >= 478 * 3 ? 478 : 468;
+                        float[] lm = new float[pts * 3];
                         // Example: x at input pixel 96 of 192 in that 480 window at 400 maps to
                         // (400 + 240) / 1280 = 0.5. z is only divided by input size.
-                        for (int i = 0; i < 468; i++)
+                        for (int i = 0; i < pts; i++)
                         {
                             float px = landmarks[i * 3] / inputSize;
                             float py = landmarks[i * 3 + 1] / inputSize;
