@@ -542,14 +542,13 @@ namespace USBPolygraph2
                 pulse = 644357 / pulse;
             int skin = byteAt(pdata, 4 + offset) + (byteAt(pdata, 5 + offset) << 8);
             int breath = byteAt(pdata, 6 + offset) + (byteAt(pdata, 7 + offset) << 8);
+            int skinRaw = skin, breathRaw = breath;   // as sent, for the duplicate check below
 
             applyMovieBoost(ref pulse, ref skin, ref breath);
 
             // A report is a duplicate when it matches the previous one on the unconverted pulse
             // count and on skin and breath as the device sent them, before applyMovieBoost.
             int pulseRaw = byteAt(pdata, 2 + offset) + (byteAt(pdata, 3 + offset) << 8);
-            int skinRaw = byteAt(pdata, 4 + offset) + (byteAt(pdata, 5 + offset) << 8);
-            int breathRaw = byteAt(pdata, 6 + offset) + (byteAt(pdata, 7 + offset) << 8);
             // Counted before the pause check, so the statistics include paused reports.
             stats.Reports++; stats.WindowReports++;
             if (pulseRaw == prevPulseRaw && skinRaw == prevSkinRaw && breathRaw == prevBreathRaw)
