@@ -378,7 +378,7 @@ namespace USBPolygraph2
             SuspendLayout();
             // This window must fit INSIDE the MDI client: otherwise the graph
             // extends behind the chart panel, which is drawn on top and hides
-            // the breathing trace (feedback #8).  Maximized is sized from the
+            // the breathing trace.  Maximized is sized from the
             // MDI client rectangle in forceMaximized, taking effect once
             // SuspendLayout's deferral lifts in ResumeLayout.
             Size = new System.Drawing.Size(1100, 720);
@@ -444,7 +444,7 @@ namespace USBPolygraph2
             butExit = new System.Windows.Forms.Button();
             butExit.Name = "butExit";
             butExit.Click += delegate { exitToHomeMenu(); };
-            butExit.Visible = false;   // review-mode only (feedback #19)
+            butExit.Visible = false;   // review-mode only
             Controls.Add(butExit);
 
             // Colours come from SpyTheme. Only the Save button passes true as the last argument
@@ -464,7 +464,7 @@ namespace USBPolygraph2
 
             // Side buttons: text offset to the right of the drawn icon badge,
             // and no Tab stops, so keyboard focus never leaves a second
-            // highlighted box next to the hovered one (feedback #18).
+            // highlighted box next to the hovered one.
             foreach (var b in new System.Windows.Forms.Button[] {
                        butBodyLanguage, butBuzzer, butFacial, butPause,
                        butEndSession, butSaveSession, butReport, butExit })
@@ -914,7 +914,7 @@ namespace USBPolygraph2
         }
 
         // Unplugging mid-exam turns all 64 channels into a constant and the
-        // charts go flat (feedback #6).  Pause until the cord comes back.
+        // charts go flat.  Pause until the cord comes back.
         private void applyUnplugPause(bool connected)
         {
             // Walk-through: a connected poll sets bSeenConnected. An unplug during an unpaused
@@ -1174,7 +1174,7 @@ namespace USBPolygraph2
         }
 
         //===================================================================
-        // Spy Movie mode (feedback #16): the MDI frame hides its own chrome so
+        // Spy Movie mode: the MDI frame hides its own chrome so
         // the finished movie fills the screen; Esc brings the regular layout
         // back.
 
@@ -1238,7 +1238,7 @@ namespace USBPolygraph2
                     if (tbDebug.Visible) { tbDebug.BringToFront(); LayoutControls(); }
                     return true;
                 // Ctrl+M: the first press enters Spy Movie mode full screen
-                // with the menu shown (feedback #20); after that it shows and
+                // with the menu shown; after that it shows and
                 // hides the menu.
                 case Keys.M | Keys.Control:
                     if (!Form1.bMovieMode)
