@@ -617,28 +617,28 @@ namespace USBPolygraph2
             double f = idx - lo;
             return data[lo].tActive + (data[lo + 1].tActive - data[lo].tActive) * f;
         }
-        public void ReceivedReadData_USBPolygraph_Original(int nToyListIndex, byte[] pdata)
+        public void ReceivedReadData_USBPolygraph_Original(int nDeviceListIndex, byte[] pdata)
         {
             parseReport(pdata, 0, true);
         }
-        public void ReceivedReadData_USBPolygraph_MilitaryEdition(int nToyListIndex, byte[] pdata)
+        public void ReceivedReadData_USBPolygraph_MilitaryEdition(int nDeviceListIndex, byte[] pdata)
         {
             parseReport(pdata, 1, false);
         }
 
         /// <summary>Safe byte read - out-of-range indices read as 0 (fail-safe on the USB thread).</summary>
         private static int byteAt(byte[] d, int i) { return (d != null && i >= 0 && i < d.Length) ? d[i] : 0; }
-        public override void ReceivedReadData(int nToyListIndex, byte[] pdata)
+        public override void ReceivedReadData(int nDeviceListIndex, byte[] pdata)
         {
              // Any index other than the Military Edition, including out-of-range ones, goes to the
              // Original parser.
              switch (nDeviceConnectedIndex)
              {
                 case (int)USBPolyGraphDevices.MILITARY_EDITION:
-                     ReceivedReadData_USBPolygraph_MilitaryEdition(nToyListIndex, pdata);
+                     ReceivedReadData_USBPolygraph_MilitaryEdition(nDeviceListIndex, pdata);
                      break;
                 default:
-                    ReceivedReadData_USBPolygraph_Original(nToyListIndex, pdata);
+                    ReceivedReadData_USBPolygraph_Original(nDeviceListIndex, pdata);
                     break;
              }
         }

@@ -353,7 +353,7 @@ namespace USBPolygraph2.UI
             /// ends.
             /// </summary>
             public List<byte[]> reports = new List<byte[]>();
-            public override void ReceivedReadData(int nToyListIndex, byte[] data)
+            public override void ReceivedReadData(int nDeviceListIndex, byte[] data)
             {
                 // Stores a clone so the captured report cannot change if the passed array is
                 // modified later; null data is skipped.

@@ -337,9 +337,8 @@ namespace Pelrerio.Libs
 		}
 
 		// Sub classes can override this
-		public virtual void ReceivedReadData(int nToyListIndex, byte[] data)
+		public virtual void ReceivedReadData(int nDeviceListIndex, byte[] data)
 		{
-			// The index passed in is a deviceList position, not a toyList position;
 			// sendToyCommandToDevice reopens bCanSendCommand in its finally block after this
 			// returns anyway.
 			bCanSendCommand = true;
