@@ -877,7 +877,7 @@ namespace USBPolygraph2
                 // AddUserControlQuestions returns how many questions it added; zero falls back to
                 // five stock control questions.
                 if (examData.AddUserControlQuestions(Form1.gameInfo.questionList) == 0)
-                    examData.AddControlQuestions(5);
+                    examData.AddControlQuestions(swExamData.nNumControlQuestions);
                 examData.AddCalculatingBaselines();
                 examData.AddExamQuestions(Form1.gameInfo.questionList);
                 examData.AddExamComplete();

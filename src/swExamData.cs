@@ -233,7 +233,7 @@ namespace USBPolygraph2
                     {
                         if (d.biasCorrectAnswer == d.bResponse)
                         {
-                            ++Form1.myPolygraph.bl_bias;
+                            Form1.myPolygraph.bl_bias += GOOD_BIAS;
                         }
                         else
                         {
@@ -588,7 +588,7 @@ namespace USBPolygraph2
             if (badBody) percentf = 0.23f; else
             {
                 // We get some rando percentage from "bad body" language
-                float q = (((float)Form1.rand.Next(0, 28))/100f);
+                float q = Form1.rand.Next(0, 28) / 100f;
                 percentf = 0.23f * q;
             }
 
@@ -609,9 +609,9 @@ namespace USBPolygraph2
                 if (bq < 1) bq = 1;
                 // Example: bl_bias -15 with 3 bias questions gives bpc = 15/30 = 0.5, which adds
                 // 0.055. The penalty is capped at 0.11 once bpc reaches 1.
-                float bpc = ((float)(-biasPercent)) * 1f / ((float)(bq * BAD_BIAS));
+                float bpc = -biasPercent / (float)(bq * BAD_BIAS);
                 if (bpc > 1.0f) bpc = 1.0f;
-                percentf +=((float) 0.11f * bpc);
+                percentf += 0.11f * bpc;
             }
 
             // Based on the Delta Pulse

@@ -64,7 +64,7 @@ namespace USBPolygraph2.UI
             float blink = Clamp01((blinkRate - Baseline.BlinkRate - t.BlinkBurstRate) / 3f);
             float gaze  = Clamp01((s.GazeAway - Baseline.GazeAway - 0.1f) / 0.6f);
             // Two or more tells saturate this channel at 1.
-            float tells = Clamp01((float)(s.Tells != null ? s.Tells.Count : 0) / 2f);
+            float tells = Clamp01((s.Tells != null ? s.Tells.Count : 0) / 2f);
             // Yaw 20 and pitch -10 give 30/60 = 0.5.
             float head  = Clamp01((System.Math.Abs(s.HeadYaw) + System.Math.Abs(s.HeadPitch)) / 60f);
             float tension = Clamp01((s.LipPress + s.BrowLower + s.NoseWrinkle) / 3f - Baseline.Tension);

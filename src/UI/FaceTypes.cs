@@ -129,7 +129,7 @@ namespace USBPolygraph2.UI
 
             // 4. SUPPRESSED SMILE: mouth corners UP but lips being compressed
             if (dPull >= D && dLip >= D * 0.6f)
-                s.Tells.Add(new FaceTell(FaceTellId.SuppressedSmile, s.TimeMs, Clamp01((float)System.Math.Min(dPull, dLip) / 0.4f)));
+                s.Tells.Add(new FaceTell(FaceTellId.SuppressedSmile, s.TimeMs, Clamp01(System.Math.Min(dPull, dLip) / 0.4f)));
             // LIP COMPRESSION (tension without the smile)
             else if (dLip >= D)
                 s.Tells.Add(new FaceTell(FaceTellId.LipCompression, s.TimeMs, Clamp01(dLip / 0.4f)));
@@ -138,7 +138,7 @@ namespace USBPolygraph2.UI
             if (dSmirk >= D) s.Tells.Add(new FaceTell(FaceTellId.Contempt, s.TimeMs, Clamp01(dSmirk / 0.4f)));
 
             // 6. FEAR FLASH: brows up + eyes wide together
-            if (dWide >= D && dBrow >= D) s.Tells.Add(new FaceTell(FaceTellId.FearFlash, s.TimeMs, Clamp01((float)System.Math.Min(dWide, dBrow) / 0.4f)));
+            if (dWide >= D && dBrow >= D) s.Tells.Add(new FaceTell(FaceTellId.FearFlash, s.TimeMs, Clamp01(System.Math.Min(dWide, dBrow) / 0.4f)));
             else if (dBrow >= t.FlashDelta) s.Tells.Add(new FaceTell(FaceTellId.BrowFlash, s.TimeMs, Clamp01(dBrow / 0.4f)));
 
             // 7. DISGUST: nose wrinkle

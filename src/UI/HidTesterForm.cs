@@ -44,7 +44,7 @@ namespace USBPolygraph2.UI
         /// The single command byte sent on every request through both paths, so the two captures
         /// answer the same request.
         /// </summary>
-        private const byte CMD = 0x1F;
+        private const byte CMD = swPolyGraph.Action_RequestPolygraphData;
         private readonly NumericUpDown numCount;
         private readonly Button btnRun;
         private readonly Button btnSave;
