@@ -55,8 +55,3 @@ namespace USBPolygraph2
         }
     }
 }
-
-namespace USBPolygraph2.ElecChannel
-{
-    // The sensor (electrode) channels are recorded as swPolyGraphData in USBPolygraph2.
-}

@@ -10,7 +10,6 @@
 using System.Drawing;
 using System.Windows.Forms;
 using Pelrerio.Libs;
-using USBPolygraph2.ElecChannel;
 
 namespace USBPolygraph2.UI
 {
