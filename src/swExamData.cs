@@ -517,7 +517,6 @@ namespace USBPolygraph2
             // What is the consecutive delta in pulse
 
             // BREATH
-            int b1 = 0;
             uint b2 = 0;
             int hob = 0;
             int minb = Int32.MaxValue, maxb = 0;
